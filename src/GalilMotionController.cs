@@ -24,9 +24,10 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
             // only holds for counts up to 9.
             if (totalDigitalInputs == 0 || totalDigitalInputs > 8) throw new ArgumentException("The total number of digital inputs is invalid. It should be higher than 0 and lower than 9.", nameof(totalDigitalInputs));
             // UDP is selected by appending options to the address string, so IP holds the full
-            // address including those options; UdpConnection is never set here.
+            // address including those options.
             if (udpConnection) this.IP = IP + " -udp -s";
             else this.IP = IP;
+            UdpConnection = udpConnection;
             this.ExceptionHandler = exceptionHandler;
             TotalNumberOfAxes = totalNumberOfAxes;
             TotalDigitalInputs = totalDigitalInputs;
@@ -154,6 +155,44 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
         }
 
         /// <summary>
+        /// Starts the status records of a connected Galil motion controller
+        /// </summary>
+        /// <param name="period">Time between two records in ms</param>
+        public void StartMonitoring(int period)
+        {
+            lock (obj)
+            {
+                if (Connected && !Monitoring)
+                {
+                    try
+                    {
+                        galilController.onRecord += GalilController_onRecord;
+                        lastCycle = DateTime.Now;
+                        galilController.recordsStart(period);
+                        Monitoring = true;
+                    }
+                    catch (Exception error)
+                    {
+                        ExceptionHandler?.Handle(error);
+                    }
+                }
+            }
+        }
+
+        public void StopMonitoring()
+        {
+            lock (obj)
+            {
+                if (Monitoring)
+                {
+                    galilController.recordsStart(0);
+                    galilController.onRecord -= GalilController_onRecord;
+                    Monitoring = false;
+                }
+            }
+        }
+
+        /// <summary>
         /// Sends a command to a Galil motion controller without a value
         /// </summary>
         /// <param name="command">Command to be sent to a Galil motion controller</param>
@@ -254,6 +293,7 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
                 var motor = new GalilMotorData
                 {
                     Axis = axis,
+                    TimeStamp = DateTime.Now,
                     CurrentPosition = (int)galilController.sourceValue(record, "_RP" + axis.ToString()),
                     CurrentSpeed = Math.Abs((int)galilController.sourceValue(record, "_TV" + axis.ToString())),
                     CurrentAcceleration = Math.Abs((int)galilController.sourceValue(record, "_AC" + axis.ToString().ToLower())),
@@ -276,9 +316,8 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
                 tempInputs[i] = Convert.ToBoolean(galilController.sourceValue(record, $"@IN[0{i + 1}]"));
             }
 
-            // lastCycle is not updated here, so CycleTime is measured from construction unless it
-            // is reset elsewhere.
             CycleTime = DateTime.Now.Subtract(lastCycle).TotalMilliseconds;
+            lastCycle = DateTime.Now;
 
             var newRecordEventArgs = new NewGalilRecordEventArgs
             {
@@ -300,6 +339,21 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
         #endregion
 
         #region IDisposable Support
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!disposedValue)
+            {
+                if (disposing)
+                {
+                    StopMonitoring();
+                    Disconnect();
+                }
+
+                galilController = null;
+                disposedValue = true;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);
