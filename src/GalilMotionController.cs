@@ -10,7 +10,7 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
         protected readonly IExceptionHandler ExceptionHandler;
         protected Galil.Galil galilController;
         private bool disposedValue;
-        readonly object obj = new object();
+        readonly object monitoringLock = new object();
         protected DateTime lastCycle = DateTime.Now;
 
 
@@ -160,7 +160,7 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
         /// <param name="period">Time between two records in ms</param>
         public void StartMonitoring(int period)
         {
-            lock (obj)
+            lock (monitoringLock)
             {
                 if (Connected && !Monitoring)
                 {
@@ -181,7 +181,7 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
 
         public void StopMonitoring()
         {
-            lock (obj)
+            lock (monitoringLock)
             {
                 if (Monitoring)
                 {
