@@ -207,7 +207,7 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
                 {
                     // The axis letter is appended directly to the command, e.g. "BG" with axis A
                     // sends "BGA".
-                    galilController?.commandValue($"{command}{Convert.ToString(axis)}");
+                    galilController?.commandValue($"{command}{axis}");
                     return true;
                 }
                 catch(System.Runtime.InteropServices.COMException error)
@@ -239,7 +239,7 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
                 try
                 {
                     // Example: command "SP", axis B, value 5000 sends "SPB=5000".
-                    galilController?.commandValue($"{command}{Convert.ToString(axis)}={value.ToString()}");
+                    galilController?.commandValue($"{command}{axis}={value}");
                     return true;
                 }
                 catch(System.Runtime.InteropServices.COMException error)
