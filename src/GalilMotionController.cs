@@ -294,15 +294,15 @@ namespace LORVARA.LordaRia.Motion.GalilMotors
                 {
                     Axis = axis,
                     TimeStamp = DateTime.Now,
-                    CurrentPosition = (int)galilController.sourceValue(record, "_RP" + axis.ToString()),
-                    CurrentSpeed = Math.Abs((int)galilController.sourceValue(record, "_TV" + axis.ToString())),
+                    CurrentPosition = (int)galilController.sourceValue(record, "_RP" + axis),
+                    CurrentSpeed = Math.Abs((int)galilController.sourceValue(record, "_TV" + axis)),
                     CurrentAcceleration = Math.Abs((int)galilController.sourceValue(record, "_AC" + axis.ToString().ToLower())),
                     CurrentDeceleration = Math.Abs((int)galilController.sourceValue(record, "_DC" + axis.ToString().ToLower())),
-                    BackwardSwitchHit = !Convert.ToBoolean(galilController.sourceValue(record, "_LR" + axis.ToString())),
-                    HomeSwitchHit = Convert.ToBoolean(galilController.sourceValue(record, "_HM" + axis.ToString())),
-                    ForwardSwitchHit = !Convert.ToBoolean(galilController.sourceValue(record, "_LF" + axis.ToString())),
-                    Enabled = !Convert.ToBoolean(galilController.sourceValue(record, "_MO" + axis.ToString())),
-                    IsMoving = Convert.ToBoolean(galilController.sourceValue(record, "_BG" + axis.ToString()))
+                    BackwardSwitchHit = !Convert.ToBoolean(galilController.sourceValue(record, "_LR" + axis)),
+                    HomeSwitchHit = Convert.ToBoolean(galilController.sourceValue(record, "_HM" + axis)),
+                    ForwardSwitchHit = !Convert.ToBoolean(galilController.sourceValue(record, "_LF" + axis)),
+                    Enabled = !Convert.ToBoolean(galilController.sourceValue(record, "_MO" + axis)),
+                    IsMoving = Convert.ToBoolean(galilController.sourceValue(record, "_BG" + axis))
                 };
 
                 tempMotorsList.Add(motor);
